@@ -1,4 +1,5 @@
 using IF.Assistant.Abstractions;
+using IF.Assistant.Abstractions.Session;
 using IF.Assistant.Abstractions.Speech;
 using Microsoft.Extensions.DependencyInjection;
 using System;
@@ -23,9 +24,9 @@ namespace IF.Assistant.Client.Unity.Features
             {
                 return new UnityShell(
                     sp.GetRequiredService<IAssistant>(),
-                    null,
-                    null,
-                    null);
+                    sp.GetService<ISpeechControl>(),
+                    sp.GetService<IStreamingSpeechSynthesizer>(),
+                    sp.GetService<ISessionManager>());
             });
 
             return services;

@@ -1,0 +1,8 @@
+using System;
+
+namespace IF.Assistant.Abstractions.Context
+{
+    public interface IContextScope : IDisposable
+    {
+    }
+}

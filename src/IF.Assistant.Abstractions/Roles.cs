@@ -1,0 +1,9 @@
+namespace IF.Assistant.Abstractions.Roles
+{
+    public enum ChatRole
+    {
+        System,
+        User,
+        Assistant
+    }
+}
