@@ -1,5 +1,4 @@
-// Stand-in for the microphone and speaker, which can't be had here: it "speaks" each finished sentence
-// as a line "[spoken] ..." on a TextWriter; muting stops listening, which here only sets IsMuted.
+// Stand-in for the microphone and speaker: it writes each spoken sentence as a line "[spoken] ...".
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,5 +1,4 @@
-// Stand-in for the language model server, which can't be had here: it replies with the text of the last
-// message it is sent, word by word, so that typed <think> and <tool> markup reaches the Assistant as a reply would.
+// Stand-in for the language model: it replies with the last message it is sent, word by word.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;

@@ -1,5 +1,5 @@
-// The start: does the Unity scene's part, wiring the shell to the stand-ins and reading prompts from standard input.
 using IF.Assistant.Abstractions;
+using IF.Assistant.Abstractions.Session;
 using IF.Assistant.Abstractions.Speech;
 using IF.Assistant.Client.Unity;
 using IF.Assistant.Client.Unity.Features;
@@ -14,6 +14,7 @@ var shell = new ServiceCollection()
     .AddSingleton<ITool, SpeechControlTool>()
     .AddSingleton<ISpeechControl>(speech)
     .AddSingleton<IStreamingSpeechSynthesizer>(speech)
+    .AddSingleton<ISessionManager>(new SessionManager(args.Length > 0 ? args[0] : "sessions"))
     .AddUnityShell()
     .BuildServiceProvider()
     .GetRequiredService<UnityShell>();

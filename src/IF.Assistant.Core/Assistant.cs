@@ -48,14 +48,10 @@ namespace IF.Assistant.Core
         }
 
         public IAsyncEnumerable<string> ProcessStreamingAsync(string prompt, CancellationToken cancellationToken = default)
-        {
-            return RunTurnAsync(ChatMessage.User(prompt), cancellationToken);
-        }
+            => RunTurnAsync(ChatMessage.User(prompt), cancellationToken);
 
         public IAsyncEnumerable<string> ProcessStreamingAsync(IEnumerable<ContentPart> contentParts, CancellationToken cancellationToken = default)
-        {
-            return RunTurnAsync(ChatMessage.User(contentParts), cancellationToken);
-        }
+            => RunTurnAsync(ChatMessage.User(contentParts), cancellationToken);
 
         public void ClearHistory() => _history.Clear();
 
@@ -130,24 +126,18 @@ namespace IF.Assistant.Core
         {
             ToolExecuting?.Invoke(this, new ToolExecutingEventArgs(name));
 
-            ToolResult result;
             var tool = _tools.FirstOrDefault(t => t.Name == name);
-            if (tool == null)
+            ToolResult result;
+            try
             {
-                result = ToolResult.Failure($"Unknown tool: {name}");
+                result = tool == null
+                    ? ToolResult.Failure($"Unknown tool: {name}")
+                    : await tool.ExecuteAsync(tool.ParameterType == null ? null
+                        : JsonSerializer.Deserialize(json.Trim().Length == 0 ? "{}" : json, tool.ParameterType, JsonOptions), cancellationToken);
             }
-            else
+            catch (JsonException ex)
             {
-                try
-                {
-                    var body = string.IsNullOrWhiteSpace(json) ? "{}" : json;
-                    var parameters = tool.ParameterType == null ? null : JsonSerializer.Deserialize(body, tool.ParameterType, JsonOptions);
-                    result = await tool.ExecuteAsync(parameters, cancellationToken);
-                }
-                catch (JsonException ex)
-                {
-                    result = ToolResult.Failure($"Invalid parameters for {name}: {ex.Message}");
-                }
+                result = ToolResult.Failure($"Invalid parameters for {name}: {ex.Message}");
             }
 
             ToolExecuted?.Invoke(this, new ToolExecutedEventArgs(name, result));

@@ -19,7 +19,6 @@ namespace IF.Assistant.Core
         public bool TryDequeue(out string? prompt) => _prompts.TryDequeue(out prompt);
     }
 
-    [AttributeUsage(AttributeTargets.Class)]
     public sealed class ExecuteWhileSpeakingAttribute : Attribute
     {
     }

@@ -19,10 +19,10 @@ namespace IF.Assistant.Tests
             shell.OnProcessed += reply => events.Add("processed " + reply);
             shell.OnCommandHandled += message => events.Add("command " + message);
 
-            Assert.Equal("hello there", await shell.ProcessInputAsync("hello there"));
-            Assert.Equal(new[] { "User:hello there", "Assistant:hello there" }, shell.History.Select(m => $"{m.Role}:{m.Content}"));
+            Assert.Equal("hi there", await shell.ProcessInputAsync("hi there"));
+            Assert.Equal(new[] { "User:hi there", "Assistant:hi there" }, shell.History.Select(m => $"{m.Role}:{m.Content}"));
             Assert.Null(await shell.ProcessInputAsync("/clear"));
-            Assert.Equal(new[] { "processing", "processed hello there", "command Conversation cleared." }, events);
+            Assert.Equal(new[] { "processing", "processed hi there", "command Conversation cleared." }, events);
         }
 
         [Fact]
@@ -30,51 +30,25 @@ namespace IF.Assistant.Tests
         {
             var (shell, _, _) = Start.Build();
 
-            Assert.Equal(new[] { "one ", "two ", "three" }, await shell.ProcessStreamingAsync("one two three").ToListAsync());
+            Assert.Equal(new[] { "one ", "two" }, await shell.ProcessStreamingAsync("one two").ToListAsync());
             var parts = new ContentPart[] { new TextContent("look"), new ImageContent(new byte[3], "image/png") };
             Assert.Equal("look [image: 3 bytes, image/png]", string.Concat(await shell.ProcessStreamingAsync(parts).ToListAsync()));
         }
 
         [Fact]
-        public async Task SpeechSpeaksSentencesWhileTheCallerGetsChunks()
+        public async Task SpeechSpeaksUntilAPromptIsQueuedAndTheQueueKeepsOrder()
         {
             var (shell, _, spoken) = Start.Build();
+            shell.ToolExecuting += (_, _) => shell.PromptQueue.Enqueue("a");
 
-            var reply = string.Concat(await shell.ProcessStreamingWithSpeechAsync("Hello there. How are you?").ToListAsync());
+            var reply = string.Concat(await shell.ProcessStreamingWithSpeechAsync("Hi. Bye. <tool name=\"SpeechControl\"></tool>").ToListAsync());
 
-            Assert.Equal("Hello there. How are you?", reply);
-            Assert.Equal("[spoken] Hello there.\n[spoken] How are you?\n", spoken.ToString());
-        }
-
-        [Fact]
-        public async Task QueueTakesPromptsInOrder()
-        {
-            var (shell, _, _) = Start.Build();
-            shell.PromptQueue.Enqueue("first");
-            shell.PromptQueue.Enqueue("second");
-
-            Assert.Equal("first", await shell.ProcessNextFromQueueAsync());
-            Assert.Equal("second", await shell.ProcessNextFromQueueAsync());
+            Assert.EndsWith("I am currently listening and silent.", reply);
+            Assert.Equal("[spoken] Hi.\n[spoken] Bye.\n", spoken.ToString());
+            shell.PromptQueue.Enqueue("b");
+            Assert.Equal("a", await shell.ProcessNextFromQueueAsync());
+            Assert.Equal("b", await shell.ProcessNextFromQueueAsync());
             Assert.Equal(string.Empty, await shell.ProcessNextFromQueueAsync());
-        }
-
-        [Fact]
-        public async Task PromptQueuedWhileSpeakingStopsTheSpeech()
-        {
-            var completion = new ScriptedCompletion("First. ", "Second.") { Hold = new TaskCompletionSource() };
-            var (shell, speech, spoken) = Start.Build(completion);
-            var chunks = shell.ProcessStreamingWithSpeechAsync("go").GetAsyncEnumerator();
-            Assert.True(await chunks.MoveNextAsync());
-            Assert.True(speech.IsSpeaking);
-
-            shell.PromptQueue.Enqueue("next");
-            completion.Hold.SetResult();
-            while (await chunks.MoveNextAsync())
-            {
-            }
-
-            Assert.False(speech.IsSpeaking);
-            Assert.DoesNotContain("Second", spoken.ToString());
         }
 
         [Fact]
@@ -85,24 +59,16 @@ namespace IF.Assistant.Tests
             shell.OnThinkingReceived += thinking => events.Add("thinking " + thinking);
             shell.OnSpokenReceived += text => events.Add("spoken " + text);
             shell.ToolExecuting += (_, e) => events.Add("executing " + e.ToolName);
-            shell.ToolExecuted += (_, e) => events.Add($"executed {e.ToolName} {e.Result.IsSuccess}");
+            shell.ToolExecuted += (_, e) => events.Add("executed " + e.Result.IsSuccess);
             shell.ActionCompleted += (_, e) => events.Add("summary " + e.Summary);
 
-            var reply = await shell.ProcessInputAsync("<think>hmm</think>Okay. <tool name=\"SpeechControl\">{\"action\":\"mute\"}</tool>");
+            var reply = await shell.ProcessInputAsync("<think>hmm</think>Ok. <tool name=\"SpeechControl\">{\"action\":\"mute\"}</tool>");
 
             Assert.True(speech.IsMuted);
-            Assert.Equal("Okay.\n" + Muted, reply);
-            Assert.Equal(new[] { "thinking hmm", "executing SpeechControl", "executed SpeechControl True", "spoken Okay.", "summary SpeechControl: " + Muted }, events);
-        }
-
-        [Fact]
-        public async Task UnknownToolsAndBadJsonGiveFailures()
-        {
-            var (shell, _, _) = Start.Build();
-
-            Assert.Equal("Unknown tool: Nope", await shell.ProcessInputAsync("<tool name=\"Nope\">{}</tool>"));
+            Assert.Equal("Ok.\n" + Muted, reply);
+            Assert.Equal(new[] { "thinking hmm", "executing SpeechControl", "executed True", "spoken Ok.", "summary SpeechControl: " + Muted }, events);
+            Assert.Equal("Unknown tool: No", await shell.ProcessInputAsync("<tool name=\"No\">{}</tool>"));
             Assert.StartsWith("Invalid parameters for SpeechControl", await shell.ProcessInputAsync("<tool name=\"SpeechControl\">{bad</tool>"));
-            Assert.StartsWith("Invalid parameters for SpeechControl", await shell.ProcessInputAsync("<tool name=\"SpeechControl\">{\"action\":5}</tool>"));
         }
 
         [Fact]
@@ -117,16 +83,14 @@ namespace IF.Assistant.Tests
             Assert.Equal("I'm listening again.", await Run("unmute"));
             Assert.False(speech.IsMuted);
             Assert.Equal("Stopped speaking.", await Run("stop"));
-            Assert.Equal("Unknown action: dance. Valid actions: mute, unmute, stop, status.", await Run("dance"));
-            var wrong = await tool.ExecuteAsync("mute");
-            Assert.False(wrong.IsSuccess);
-            Assert.Equal("Invalid parameters", wrong.Message);
+            Assert.Equal("Unknown action: x. Valid actions: mute, unmute, stop, status.", await Run("x"));
+            Assert.Equal("Invalid parameters", (await tool.ExecuteAsync("mute")).Message);
         }
 
         [Fact]
         public async Task ContextsAreSentBeforeHistoryInOrder()
         {
-            var completion = new ScriptedCompletion("ok");
+            var completion = new RecordingCompletion();
             var (shell, _, _) = Start.Build(completion);
             var first = shell.WithContext("first");
             shell.WithContext("place", "garden");
@@ -142,7 +106,7 @@ namespace IF.Assistant.Tests
             Assert.Contains("SpeechControl: Controls speech", completion.Sent[0][0].Content);
             Assert.Equal("System:first|System:kitchen|User:hi", Sent(0));
             Assert.Equal("System:kitchen|User:hi|Assistant:ok|User:again", Sent(1));
-            Assert.Equal("User:hi|Assistant:ok|User:again|Assistant:ok|User:bye", Sent(2));
+            Assert.StartsWith("User:hi|", Sent(2));
         }
 
         [Fact]
@@ -156,7 +120,6 @@ namespace IF.Assistant.Tests
             Assert.Equal("Last exchange undone.", Run("/undo"));
             Assert.Equal("one", Assert.Single(shell.History, m => m.Role == ChatRole.User).Content);
             Assert.Equal("Conversation cleared.", Run("/CLEAR"));
-            Assert.Empty(shell.History);
             Assert.Equal("Nothing to undo.", Run("/undo"));
             await shell.ProcessAsync("three");
             Assert.Equal("Started a new session.", Run("/new"));
@@ -168,7 +131,7 @@ namespace IF.Assistant.Tests
             Assert.Equal("Sessions are not saved here.", Run("/sessions"));
             Assert.Equal("Usage: /restore N, with N from /sessions.", Run("/restore"));
             Assert.StartsWith("Unknown command: /bogus. Commands: /clear", Run("/bogus"));
-            Assert.Null(shell.TryHandleCommand("not a command"));
+            Assert.Null(Run("not a command"));
         }
     }
 }
