@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Channels;
@@ -165,7 +166,7 @@ namespace IF.Assistant.Client.Unity
         }
 
         public async IAsyncEnumerable<string> ProcessNextFromQueueStreamingAsync(
-            [System.Runtime.CompilerServices.EnumeratorCancellationAttribute] CancellationToken cancellationToken = default)
+            [EnumeratorCancellation] CancellationToken cancellationToken = default)
         {
             if (_isProcessing)
             {
@@ -192,7 +193,7 @@ namespace IF.Assistant.Client.Unity
         }
 
         public async IAsyncEnumerable<string> ProcessStreamingAsync(string prompt, 
-            [System.Runtime.CompilerServices.EnumeratorCancellationAttribute] CancellationToken cancellationToken = default)
+            [EnumeratorCancellation] CancellationToken cancellationToken = default)
         {
             if (_disposed) throw new ObjectDisposedException(nameof(UnityShell));
 
@@ -201,7 +202,7 @@ namespace IF.Assistant.Client.Unity
 
             await LogUserMessageAsync(prompt, cancellationToken);
             
-            var fullResponse = new System.Text.StringBuilder();
+            var fullResponse = new StringBuilder();
 
             await foreach (var chunk in _assistant!.ProcessStreamingAsync(prompt, cancellationToken))
             {
@@ -213,7 +214,7 @@ namespace IF.Assistant.Client.Unity
             OnProcessed?.Invoke(fullResponse.ToString());
         }
         public async IAsyncEnumerable<string> ProcessStreamingAsync(IEnumerable<ContentPart> contentParts,
-            [System.Runtime.CompilerServices.EnumeratorCancellationAttribute] CancellationToken cancellationToken = default)
+            [EnumeratorCancellation] CancellationToken cancellationToken = default)
         {
             if (_disposed) throw new ObjectDisposedException(nameof(UnityShell));
 
@@ -225,7 +226,7 @@ namespace IF.Assistant.Client.Unity
 
             await LogUserMessageAsync(prompt, cancellationToken);
             
-            var fullResponse = new System.Text.StringBuilder();
+            var fullResponse = new StringBuilder();
 
             await foreach (var chunk in _assistant!.ProcessStreamingAsync(contentParts, cancellationToken))
             {
@@ -238,7 +239,7 @@ namespace IF.Assistant.Client.Unity
         }
 
         public async IAsyncEnumerable<string> ProcessStreamingWithSpeechAsync(string prompt, 
-            [System.Runtime.CompilerServices.EnumeratorCancellationAttribute] CancellationToken cancellationToken = default)
+            [EnumeratorCancellation] CancellationToken cancellationToken = default)
         {
             if (_disposed) throw new ObjectDisposedException(nameof(UnityShell));
 
@@ -264,7 +265,7 @@ namespace IF.Assistant.Client.Unity
 
             // LLM stream consumed by speech; each chunk is also written to the channel
             async IAsyncEnumerable<string> ProduceSpeechChunksAsync(
-                [System.Runtime.CompilerServices.EnumeratorCancellationAttribute] CancellationToken ct)
+                [EnumeratorCancellation] CancellationToken ct)
             {
                 try
                 {
