@@ -24,7 +24,7 @@ namespace IF.Assistant.Client.Unity
     /// </summary>
     public sealed class UnityShell : IAssistantShell, ISpeechControl, IDisposable
     {
-        private readonly IAssistant? _assistant;
+        private readonly IAssistant _assistant;
         private readonly ISpeechControl? _speechControl;
         private readonly IStreamingSpeechSynthesizer? _streamingSpeech;
         private readonly ISessionManager? _sessionManager;
@@ -46,8 +46,8 @@ namespace IF.Assistant.Client.Unity
         public event Action<string>? OnSpokenReceived;
 
         public string LastPrompt => _lastPrompt;
-        public IReadOnlyList<ChatMessage> History => _assistant!.History;
-        public IRawCompletion RawCompletion => _assistant!.RawCompletion;
+        public IReadOnlyList<ChatMessage> History => _assistant.History;
+        public IRawCompletion RawCompletion => _assistant.RawCompletion;
 
         public UnityShell(IAssistant assistant, 
                          ISpeechControl? speechControl = null,
@@ -71,8 +71,8 @@ namespace IF.Assistant.Client.Unity
                 }
             };
 
-            _assistant!.ToolExecuting += (s, e) => ToolExecuting?.Invoke(this, e);
-            _assistant!.ToolExecuted += (s, e) => ToolExecuted?.Invoke(this, e);
+            _assistant.ToolExecuting += (s, e) => ToolExecuting?.Invoke(this, e);
+            _assistant.ToolExecuted += (s, e) => ToolExecuted?.Invoke(this, e);
 
             if (_assistant is Core.Assistant concreteAssistant)
             {
@@ -117,7 +117,7 @@ namespace IF.Assistant.Client.Unity
 
                 await LogUserMessageAsync(prompt, cancellationToken);
 
-                var response = await _assistant!.ProcessAsync(prompt, cancellationToken);
+                var response = await _assistant.ProcessAsync(prompt, cancellationToken);
 
                 await LogAssistantMessageAsync(response.Content, cancellationToken);
 
@@ -204,7 +204,7 @@ namespace IF.Assistant.Client.Unity
             
             var fullResponse = new StringBuilder();
 
-            await foreach (var chunk in _assistant!.ProcessStreamingAsync(prompt, cancellationToken))
+            await foreach (var chunk in _assistant.ProcessStreamingAsync(prompt, cancellationToken))
             {
                 fullResponse.Append(chunk);
                 yield return chunk;
@@ -228,7 +228,7 @@ namespace IF.Assistant.Client.Unity
             
             var fullResponse = new StringBuilder();
 
-            await foreach (var chunk in _assistant!.ProcessStreamingAsync(contentParts, cancellationToken))
+            await foreach (var chunk in _assistant.ProcessStreamingAsync(contentParts, cancellationToken))
             {
                 fullResponse.Append(chunk);
                 yield return chunk;
@@ -269,7 +269,7 @@ namespace IF.Assistant.Client.Unity
             {
                 try
                 {
-                    await foreach (var chunk in _assistant!.ProcessStreamingAsync(prompt, ct))
+                    await foreach (var chunk in _assistant.ProcessStreamingAsync(prompt, ct))
                     {
                         fullResponse.Append(chunk);
                         await chunkChannel.Writer.WriteAsync(chunk, ct);
@@ -305,7 +305,7 @@ namespace IF.Assistant.Client.Unity
 
         public void ClearHistory()
         {
-            _assistant!.ClearHistory();
+            _assistant.ClearHistory();
         }
 
         public async Task NewSessionAsync(CancellationToken ct = default)
@@ -320,22 +320,22 @@ namespace IF.Assistant.Client.Unity
 
         public bool UndoLast()
         {
-            return _assistant!.UndoLast();
+            return _assistant.UndoLast();
         }
 
         public IContextScope WithContext(string context)
         {
-            return _assistant!.WithContext(context);
+            return _assistant.WithContext(context);
         }
 
         public IContextScope WithContext(string key, string context)
         {
-            return _assistant!.WithContext(key, context);
+            return _assistant.WithContext(key, context);
         }
 
         public void ClearContexts()
         {
-            _assistant!.ClearContexts();
+            _assistant.ClearContexts();
         }
 
         public ISessionManager? SessionManager => _sessionManager;
@@ -361,7 +361,7 @@ namespace IF.Assistant.Client.Unity
                         _ => ChatMessage.User(sm.Content)
                     }).ToList();
 
-                    _assistant!.RestoreHistory(chatMessages);
+                    _assistant.RestoreHistory(chatMessages);
 
                     // Extract session ID from current session file
                     var sessionId = Path.GetFileNameWithoutExtension(_sessionManager.CurrentSessionPath ?? "");
@@ -422,7 +422,7 @@ namespace IF.Assistant.Client.Unity
             var messages = await _sessionManager.RestoreSessionAsync(index);
             if (messages.Count > 0)
             {
-                _assistant!.ClearHistory();
+                _assistant.ClearHistory();
 
                 var chatMessages = messages.Select(sm => sm.Role switch
                 {
