@@ -1,9 +1,8 @@
 using System;
-using System.Diagnostics.CodeAnalysis;
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.Extensions.DependencyInjection;
 using IF.Assistant.Abstractions;
+using IF.Assistant.Abstractions.Speech;
 using IF.Assistant.Core;
 
 namespace IF.Assistant.Client.Unity;
@@ -14,13 +13,13 @@ namespace IF.Assistant.Client.Unity;
 [ExecuteWhileSpeaking]
 public sealed class SpeechControlTool : ITool
 {
-    private readonly Abstractions.Speech.ISpeechControl _speechControl;
+    private readonly ISpeechControl _speechControl;
 
     /// <summary>
     /// Initializes a new instance of the <see cref="SpeechControlTool"/> class.
     /// </summary>
     /// <param name="speechControl">The speech control interface.</param>
-    public SpeechControlTool(Abstractions.Speech.ISpeechControl speechControl)
+    public SpeechControlTool(ISpeechControl speechControl)
     {
         _speechControl = speechControl ?? throw new ArgumentNullException(nameof(speechControl));
     }
